@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using TallaRen.Cynovex.Messaging.Contracts;
 using TallaRen.Cynovex.MilestonePlayerExecutor.Contracts.Messaging;
 
 namespace TallaRen.Cynovex.MilestonePlayerExecutor.Sdk.Common
