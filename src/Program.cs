@@ -2,6 +2,7 @@ using TallaRen.Cynovex.MilestonePlayerExecutor.Service;
 using TallaRen.Cynovex.CynovexSharedStandard.Log;
 using CommandLine;
 using Grpc.Core;
+using Grpc.Core.Interceptors;
 using MilestonePlayerExecutor;
 using System;
 
@@ -25,6 +26,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor
                 {
                     Services = {
                         MilestonePlayerExecutorService.BindService((MilestonePlayerExecutorService.MilestonePlayerExecutorServiceBase)milestonePlayerGrpcService)
+                            .Intercept(new ErrorInterceptor())
                     },
                     Ports = {
                         new ServerPort(opts.IP, opts.Port, ServerCredentials.Insecure)
