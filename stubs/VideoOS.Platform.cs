@@ -31,7 +31,6 @@ namespace VideoOS.Platform
         private static readonly object sync = new();
         private static readonly ServerData server = JsonConvert.DeserializeObject<ServerData>(
             File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.json")));
-        private static readonly List<object> received = new();
 
         public static bool Connected { get; private set; }
 
@@ -106,10 +105,7 @@ namespace VideoOS.Platform
             if (data is not EventData and not Alarm)
                 throw new ArgumentException($"The server takes events and alarms, not {data?.GetType().Name}");
             lock (sync)
-            {
-                _ = Server;
-                received.Add(data);
-            }
+                Server.Received.Add(data);
         }
 
         public static IEnumerable<EventData> GetEvents(DateTime fromUtc) => Received<EventData>(e => e.EventHeader, fromUtc);
@@ -131,10 +127,7 @@ namespace VideoOS.Platform
         private static List<T> Received<T>(Func<T, EventHeader> header, DateTime fromUtc)
         {
             lock (sync)
-            {
-                _ = Server;
-                return received.OfType<T>().Where(d => header(d).Timestamp >= fromUtc).ToList();
-            }
+                return Server.Received.OfType<T>().Where(d => header(d).Timestamp >= fromUtc).ToList();
         }
 
         private static CameraData Camera(Guid id) =>
@@ -183,6 +176,8 @@ namespace VideoOS.Platform
             public string Version { get; set; }
 
             public List<RecordingServerData> RecordingServers { get; set; }
+
+            public List<object> Received { get; } = new();
         }
     }
 }
