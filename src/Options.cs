@@ -4,10 +4,10 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor
 {
     internal sealed class Options
     {
-        [Option("ip", HelpText = "Setup server IP")]
+        [Option("ip", Required = true, HelpText = "Setup server IP")]
         public string IP { get; set; }
 
-        [Option("port", HelpText = "Setup server port")]
+        [Option("port", Required = true, HelpText = "Setup server port")]
         public ushort Port { get; set; }
     }
 }

@@ -56,7 +56,8 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor
         private static T ParseOptions<T>() where T : new()
         {
             T options = new();
-            Parser.Default.ParseArguments<T>(Environment.GetCommandLineArgs()).WithParsed(opt => options = opt);
+            Parser.Default.ParseArguments<T>(Environment.GetCommandLineArgs()).WithParsed(opt => options = opt)
+                .WithNotParsed(errors => Environment.Exit(errors.IsHelp() || errors.IsVersion() ? 0 : 1));
             return options;
         }
     }

@@ -12,6 +12,8 @@ namespace MilestonePlayerExecutor.Tests
     /// <summary>The program started as the README starts it, and a gRPC client on its port.</summary>
     public sealed class ServiceProcess : IDisposable
     {
+        public static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MilestonePlayerExecutor.exe");
+
         public static readonly JObject ServerData = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.json")));
 
         private readonly StringBuilder log = new();
@@ -23,8 +25,7 @@ namespace MilestonePlayerExecutor.Tests
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MilestonePlayerExecutor.exe");
-            Process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --ip 127.0.0.1 --port {Port}")
+            Process = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" --ip 127.0.0.1 --port {Port}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true

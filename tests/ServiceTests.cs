@@ -2,6 +2,7 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -34,6 +35,13 @@ namespace MilestonePlayerExecutor.Tests
 
             service.Client.TerminateService(Empty);
             Assert.True(service.Process.WaitForExit(10000));
+
+            using var withoutPort = Process.Start(new ProcessStartInfo("mono", $"\"{ServiceProcess.Exe}\" --ip 127.0.0.1") { UseShellExecute = false });
+            var ended = withoutPort.WaitForExit(10000);
+            if (!ended)
+                withoutPort.Kill();
+            Assert.True(ended);
+            Assert.Equal(1, withoutPort.ExitCode);
         }
 
         [Fact]
