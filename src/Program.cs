@@ -25,7 +25,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor
                 Server server = new Server
                 {
                     Services = {
-                        MilestonePlayerExecutorService.BindService((MilestonePlayerExecutorService.MilestonePlayerExecutorServiceBase)milestonePlayerGrpcService)
+                        MilestonePlayerExecutorService.BindService(milestonePlayerGrpcService)
                             .Intercept(new ErrorInterceptor())
                     },
                     Ports = {
@@ -49,7 +49,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor
             }
             finally
             {
-                CynovexLogger.Debug("--- end main", nameof(Main));
+                CynovexLogger.Debug("--- end main");
             }
         }
 

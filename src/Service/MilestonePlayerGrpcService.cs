@@ -181,7 +181,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor.Service
         public override Task<EmptyResponse> SendDataToServer(SendDataToServerRequest request,
             ServerCallContext context)
         {
-            logger.Debug("{Method}: Request={Request}", nameof(SendDataToServer), request, nameof(SendDataToServer));
+            logger.Debug("{Method}: Request={Request}", nameof(SendDataToServer), request);
 
             return Task.Run(() =>
             {
@@ -197,7 +197,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor.Service
         public override Task<EmptyResponse> SendAlarmToServer(SendAlarmToServerRequest request,
             ServerCallContext context)
         {
-            logger.Debug("{Method}: Request={Request}", nameof(SendAlarmToServer), request, nameof(SendAlarmToServer));
+            logger.Debug("{Method}: Request={Request}", nameof(SendAlarmToServer), request);
 
             return Task.Run(() =>
             {
