@@ -216,9 +216,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor.Service
 
             return Task.Run(() =>
             {
-                var recievedDate = request.DateTime.ToDateTime();
-
-                var alarms = mileStone.LoadAlarms(recievedDate);
+                var alarms = mileStone.LoadAlarms(request.DateTime.ToDateTime());
 
                 logger.Debug("{Method} end", nameof(LoadAlarms));
 
@@ -232,9 +230,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor.Service
 
             return Task.Run(() =>
             {
-                var recievedDate = request.DateTime.ToDateTime();
-
-                var events = mileStone.LoadEvents(recievedDate);
+                var events = mileStone.LoadEvents(request.DateTime.ToDateTime());
 
                 logger.Debug("{Method} end", nameof(LoadEvents));
 
@@ -352,9 +348,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor.Service
 
             return Task.Run(() =>
             {
-                var recieveDate = request.DateTime.ToDateTime();
-
-                mileStone.ArchiveGoTo(recieveDate);
+                mileStone.ArchiveGoTo(request.DateTime.ToDateTime());
 
                 logger.Debug("{Method} end", nameof(ArchiveGoTo));
 
