@@ -1,5 +1,3 @@
-using System;
-using System.Diagnostics.CodeAnalysis;
 using TallaRen.Cynovex.MilestonePlayerExecutor.Contracts.Messaging;
 
 namespace TallaRen.Cynovex.MilestonePlayerExecutor.Sdk.Common
@@ -21,7 +19,7 @@ namespace TallaRen.Cynovex.MilestonePlayerExecutor.Sdk.Common
             ItemID = elementID;
         }
 
-       public override object ConfigurateData(object header)
+        public override object ConfigurateData(object header)
         {
             // The header must be a VideoOS.Platform.Data.EventHeader, or the cast throws
             // InvalidCastException. Name, Type, Message and ItemID are not copied into the Alarm

@@ -1,5 +1,3 @@
-using System;
-using System.Diagnostics.CodeAnalysis;
 using TallaRen.Cynovex.MilestonePlayerExecutor.Contracts.Messaging;
 
 namespace TallaRen.Cynovex.MilestonePlayerExecutor.Sdk.Common
